@@ -197,7 +197,7 @@ namespace CutsceneFileValidator
                             // Mission names in ConcatEntry come from folder names as found on
                             // disk, while this side is lowercased, so folders with capitals never
                             // match.
-                            if (kvp.Value.missions.Contains(Path.GetFileName(rpfName).ToLower()))
+                            if (kvp.Value.missions.Contains(Path.GetFileName(rpfName).ToLower()) && !IsInExcludeList(kvp.Key))
                             {
                                 string cutFile = kvp.Key + ".cut";
                                 if (rpfOverload.ContainsKey(kvp.Key))
@@ -228,7 +228,7 @@ namespace CutsceneFileValidator
                         {
                             // The stored mission is compared as-is, so only missions whose folder
                             // name is already lowercase are checked.
-                            if (kvp.Value == Path.GetFileName(rpfName).ToLower())
+                            if (kvp.Value == Path.GetFileName(rpfName).ToLower() && !IsInExcludeList(kvp.Key))
                             {
                                 string cutFile = kvp.Key + ".cut";
                                 if (cutsRPFPackfile.FindEntry(cutFile) == null)

@@ -146,5 +146,19 @@ namespace CutsceneFileValidator.Tests
             Assert.Empty(run.errors);
             Assert.Empty(run.reverted);
         }
+
+        [Fact]
+        public void ExcludedSceneAndConcatAreSkipped()
+        {
+            Zip("m1", "intro");
+            Zip("m1", "lost");
+            Zip("m1", "part");
+            Concat("joined", "part");
+            Rpf("m1", "part");
+            File.WriteAllLines(Path.Combine(Settings, "excludedscenes.txt"), new[] { "INTRO", "joined" });
+            var run = Run();
+            Assert.Equal(Times(6, "lost in cuts_m1.rpf"), run.errors);
+            Assert.Equal(Times(6, "lost.icd.zip"), run.reverted);
+        }
     }
 }
