@@ -14,8 +14,8 @@ namespace CutsceneFileValidator
     class Program
     {
         /// <summary>
-        /// Keyed by the scene name as the file name gives it (not lowercased); first zip found wins
-        /// when two missions hold the same scene.
+        /// Keyed by the lowercased scene name; first zip found wins when two missions hold the same
+        /// scene.
         /// </summary>
         private static Dictionary<string, string> sceneToMission = new Dictionary<string, string>();
         private static Dictionary<string, ConcatEntry> concatToScenes = new Dictionary<string, ConcatEntry>();
@@ -71,8 +71,6 @@ namespace CutsceneFileValidator
                 {
                     foreach (KeyValuePair<string, string> kvp in sceneToMission)
                     {
-                        // Ordinal compare against a lowercased scene, so a zip whose name has
-                        // capitals never matches here.
                         if (kvp.Key == concatToScenes.ElementAt(index).Value.scenes[sceneIndex])
                         {
                             if (!concatToScenes.ElementAt(index).Value.missions.Contains(kvp.Value))
@@ -91,8 +89,8 @@ namespace CutsceneFileValidator
             foreach (string icdZipFile in icdZipFiles)
             {
                 // Strips both ".zip" and ".icd", e.g. "intro.icd.zip" gives "intro".
-                string sceneName = Path.GetFileNameWithoutExtension(Path.GetFileNameWithoutExtension(icdZipFile));
-                string missionName = Path.GetFileNameWithoutExtension(Path.GetDirectoryName(icdZipFile));
+                string sceneName = Path.GetFileNameWithoutExtension(Path.GetFileNameWithoutExtension(icdZipFile)).ToLower();
+                string missionName = Path.GetFileNameWithoutExtension(Path.GetDirectoryName(icdZipFile)).ToLower();
                 if (!sceneToMission.ContainsKey(sceneName))
                 {
                     sceneToMission.Add(sceneName, missionName);
@@ -118,8 +116,7 @@ namespace CutsceneFileValidator
         }
 
         /// <summary>
-        /// Rescans the export tree on every call; compares lowercased, so it finds zips the
-        /// case-sensitive maps miss.
+        /// Rescans the export tree on every call; compares lowercased.
         /// </summary>
         private static string GetZipForScene(string scene, CommandOptions options)
         {
@@ -194,9 +191,6 @@ namespace CutsceneFileValidator
                         Console.WriteLine("Loaded rpf '{0}'", cutsRPF);
                         foreach (KeyValuePair<string, ConcatEntry> kvp in concatToScenes)
                         {
-                            // Mission names in ConcatEntry come from folder names as found on
-                            // disk, while this side is lowercased, so folders with capitals never
-                            // match.
                             if (kvp.Value.missions.Contains(Path.GetFileName(rpfName).ToLower()) && !IsInExcludeList(kvp.Key))
                             {
                                 string cutFile = kvp.Key + ".cut";
@@ -226,8 +220,6 @@ namespace CutsceneFileValidator
                         // be reported and reverted twice.
                         foreach (KeyValuePair<string, string> kvp in sceneToMission)
                         {
-                            // The stored mission is compared as-is, so only missions whose folder
-                            // name is already lowercase are checked.
                             if (kvp.Value == Path.GetFileName(rpfName).ToLower() && !IsInExcludeList(kvp.Key))
                             {
                                 string cutFile = kvp.Key + ".cut";

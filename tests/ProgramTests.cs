@@ -160,5 +160,17 @@ namespace CutsceneFileValidator.Tests
             Assert.Equal(Times(6, "lost in cuts_m1.rpf"), run.errors);
             Assert.Equal(Times(6, "lost.icd.zip"), run.reverted);
         }
+
+        [Fact]
+        public void MissionFolderAndZipWithCapitalsAreChecked()
+        {
+            Zip("Mission3", "lost");
+            Rpf("Mission3");
+            Zip("mission4", "Outro");
+            Rpf("mission4");
+            var run = Run();
+            Assert.Equal(Times(6, "lost in cuts_Mission3.rpf", "outro in cuts_mission4.rpf"), run.errors);
+            Assert.Equal(Times(6, "lost.icd.zip", "Outro.icd.zip"), run.reverted);
+        }
     }
 }
