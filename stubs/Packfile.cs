@@ -1,5 +1,6 @@
 // Stand-in for LORVIVIO.ManagedRage.Packfile, the engine's archive reader: here the archive is a
 // zip file.
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
@@ -39,7 +40,7 @@ namespace LORVIVIO.ManagedRage
         /// </summary>
         public ZipArchiveEntry FindEntry(string name)
         {
-            return entries.FirstOrDefault(e => string.Equals(e.FullName, name, System.StringComparison.OrdinalIgnoreCase));
+            return entries.FirstOrDefault(e => String.Equals(e.FullName, name, StringComparison.OrdinalIgnoreCase));
         }
     }
 }

@@ -14,16 +14,17 @@ namespace CutsceneFileValidator.Tests
     public class ProgramTests : IDisposable
     {
         private readonly string root = Directory.CreateTempSubdirectory().FullName;
-
-        private string Assets => Path.Combine(root, "proj", "assets");
-        private string Settings => Path.Combine(root, "tools", "etc", "config", "cutscene", "dev");
+        private readonly string assets;
+        private readonly string settings;
 
         public ProgramTests()
         {
-            Directory.CreateDirectory(Path.Combine(Assets, "cuts", "!!Cutlists"));
-            Directory.CreateDirectory(Settings);
-            File.WriteAllText(Path.Combine(Settings, "excludedscenes.txt"), "");
-            File.WriteAllText(Path.Combine(Settings, "missionoverload.xml"), "<MissionOverloads/>");
+            assets = Path.Combine(root, "proj", "assets");
+            settings = Path.Combine(root, "tools", "etc", "config", "cutscene", "dev");
+            Directory.CreateDirectory(Path.Combine(assets, "cuts", "!!Cutlists"));
+            Directory.CreateDirectory(settings);
+            File.WriteAllText(Path.Combine(settings, "excludedscenes.txt"), "");
+            File.WriteAllText(Path.Combine(settings, "missionoverload.xml"), "<MissionOverloads/>");
         }
 
         public void Dispose()
@@ -33,14 +34,14 @@ namespace CutsceneFileValidator.Tests
 
         private void Zip(string mission, string scene)
         {
-            string folder = Path.Combine(Assets, "export", "anim", "cutscene", mission);
+            string folder = Path.Combine(assets, "export", "anim", "cutscene", mission);
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, scene + ".icd.zip"), "");
         }
 
         private string RpfPath(string platform, string mission)
         {
-            string folder = Path.Combine(Assets, "non_final", "build", "dev", platform, "anim", "cutscene");
+            string folder = Path.Combine(assets, "non_final", "build", "dev", platform, "anim", "cutscene");
             Directory.CreateDirectory(folder);
             return Path.Combine(folder, String.Format("cuts_{0}.rpf", mission));
         }
@@ -65,15 +66,11 @@ namespace CutsceneFileValidator.Tests
         private void Concat(string name, params string[] scenes)
         {
             string parts = String.Concat(scenes.Select(s => String.Format("<Item><filename>X:\\cuts\\{0}\\data.cutxml</filename></Item>", s)));
-            File.WriteAllText(Path.Combine(Assets, "cuts", "!!Cutlists", name + ".concatlist"),
+            File.WriteAllText(Path.Combine(assets, "cuts", "!!Cutlists", name + ".concatlist"),
                 String.Format("<RexRageCutscenePartFile><path>X:\\cuts\\{0}</path><parts>{1}</parts></RexRageCutscenePartFile>", name, parts));
         }
 
-        /// <summary>
-        /// Runs the program, then gives each error as "name in archive" and each reverted zip's
-        /// file name, sorted.
-        /// </summary>
-        private (string[] errors, string[] reverted, string output) Run()
+        private string Run()
         {
             string exe = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "src", "bin", "Debug", "net48", "CutsceneFileValidator.exe");
             ProcessStartInfo start = new ProcessStartInfo("mono", exe) { RedirectStandardOutput = true };
@@ -86,12 +83,29 @@ namespace CutsceneFileValidator.Tests
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 Assert.Equal(0, process.ExitCode);
-                string[] lines = output.Split('\n').Select(l => l.TrimEnd().Replace('\\', '/')).ToArray();
-                string[] errors = lines.Where(l => l.StartsWith("'Error: "))
-                    .Select(l => String.Format("{0} in {1}", l.Split('\'')[1].Substring(7), Path.GetFileName(l.Split('\'')[3]))).OrderBy(e => e).ToArray();
-                string[] reverted = lines.Where(l => l.StartsWith("p4 revert ")).Select(Path.GetFileName).OrderBy(r => r).ToArray();
-                return (errors, reverted, output);
+                return output.Replace('\\', '/');
             }
+        }
+
+        private static string[] Lines(string output, string start)
+        {
+            return output.Split('\n').Where(l => l.StartsWith(start)).ToArray();
+        }
+
+        /// <summary>
+        /// Each error as "name in archive", sorted.
+        /// </summary>
+        private static string[] Errors(string output)
+        {
+            return Lines(output, "'Error: ").Select(l => String.Format("{0} in {1}", l.Split('\'')[1].Substring(7), Path.GetFileName(l.Split('\'')[3]))).OrderBy(e => e).ToArray();
+        }
+
+        /// <summary>
+        /// The file name of each zip reverted, sorted.
+        /// </summary>
+        private static string[] Reverted(string output)
+        {
+            return Lines(output, "p4 revert ").Select(Path.GetFileName).OrderBy(r => r).ToArray();
         }
 
         private static string[] Times(int count, params string[] items)
@@ -105,10 +119,10 @@ namespace CutsceneFileValidator.Tests
             Zip("m1", "found");
             Zip("m1", "lost");
             Rpf("m1", "found");
-            var run = Run();
-            Assert.Equal(Times(6, "lost in cuts_m1.rpf"), run.errors);
-            Assert.Equal(Times(6, "lost.icd.zip"), run.reverted);
-            Assert.Equal(6, run.output.Split('\n').Count(l => l.StartsWith("Reverting file") && l.EndsWith("lost.icd.zip'")));
+            string output = Run();
+            Assert.Equal(Times(6, "lost in cuts_m1.rpf"), Errors(output));
+            Assert.Equal(Times(6, "lost.icd.zip"), Reverted(output));
+            Assert.Equal(6, Lines(output, "Reverting file").Count(l => l.EndsWith("lost.icd.zip'")));
         }
 
         [Fact]
@@ -119,9 +133,9 @@ namespace CutsceneFileValidator.Tests
             Concat("joined", "a", "b");
             Rpf("m1", "a");
             Rpf("m2", "b");
-            var run = Run();
-            Assert.Equal(Times(6, "joined in cuts_m1.rpf", "joined in cuts_m2.rpf"), run.errors);
-            Assert.Equal(Times(12, "a.icd.zip", "b.icd.zip"), run.reverted);
+            string output = Run();
+            Assert.Equal(Times(6, "joined in cuts_m1.rpf", "joined in cuts_m2.rpf"), Errors(output));
+            Assert.Equal(Times(12, "a.icd.zip", "b.icd.zip"), Reverted(output));
         }
 
         [Fact]
@@ -132,8 +146,8 @@ namespace CutsceneFileValidator.Tests
             Concat("joined", "a", "b");
             Rpf("m1", "a");
             Rpf("m2", "b");
-            File.WriteAllText(Path.Combine(Settings, "missionoverload.xml"), "<MissionOverloads><RPFOverload name=\"Joined\" mission=\"M2\"/></MissionOverloads>");
-            Assert.Equal(Times(6, "joined in cuts_m2.rpf"), Run().errors);
+            File.WriteAllText(Path.Combine(settings, "missionoverload.xml"), "<MissionOverloads><RPFOverload name=\"Joined\" mission=\"M2\"/></MissionOverloads>");
+            Assert.Equal(Times(6, "joined in cuts_m2.rpf"), Errors(Run()));
         }
 
         [Fact]
@@ -141,10 +155,10 @@ namespace CutsceneFileValidator.Tests
         {
             Zip("m1", "lost");
             File.WriteAllText(RpfPath("pc", "m1"), "not an archive");
-            var run = Run();
-            Assert.Equal(6, run.output.Split('\n').Count(l => l.StartsWith("Error: RPF '") && l.EndsWith("cuts_m1.rpf' does not exist")));
-            Assert.Empty(run.errors);
-            Assert.Empty(run.reverted);
+            string output = Run();
+            Assert.Equal(6, Lines(output, "Error: RPF '").Count(l => l.EndsWith("cuts_m1.rpf' does not exist")));
+            Assert.Empty(Errors(output));
+            Assert.Empty(Reverted(output));
         }
 
         [Fact]
@@ -155,10 +169,10 @@ namespace CutsceneFileValidator.Tests
             Zip("m1", "part");
             Concat("joined", "part");
             Rpf("m1", "part");
-            File.WriteAllLines(Path.Combine(Settings, "excludedscenes.txt"), new[] { "INTRO", "joined" });
-            var run = Run();
-            Assert.Equal(Times(6, "lost in cuts_m1.rpf"), run.errors);
-            Assert.Equal(Times(6, "lost.icd.zip"), run.reverted);
+            File.WriteAllLines(Path.Combine(settings, "excludedscenes.txt"), new[] { "INTRO", "joined" });
+            string output = Run();
+            Assert.Equal(Times(6, "lost in cuts_m1.rpf"), Errors(output));
+            Assert.Equal(Times(6, "lost.icd.zip"), Reverted(output));
         }
 
         [Fact]
@@ -168,9 +182,9 @@ namespace CutsceneFileValidator.Tests
             Rpf("Mission3");
             Zip("mission4", "Outro");
             Rpf("mission4");
-            var run = Run();
-            Assert.Equal(Times(6, "lost in cuts_Mission3.rpf", "outro in cuts_mission4.rpf"), run.errors);
-            Assert.Equal(Times(6, "lost.icd.zip", "Outro.icd.zip"), run.reverted);
+            string output = Run();
+            Assert.Equal(Times(6, "lost in cuts_Mission3.rpf", "outro in cuts_mission4.rpf"), Errors(output));
+            Assert.Equal(Times(6, "lost.icd.zip", "Outro.icd.zip"), Reverted(output));
         }
     }
 }
