@@ -97,7 +97,7 @@ namespace CutsceneFileValidator.Tests
         /// </summary>
         private static string[] Errors(string output)
         {
-            return Lines(output, "'Error: ").Select(l => String.Format("{0} in {1}", l.Split('\'')[1].Substring(7), Path.GetFileName(l.Split('\'')[3]))).OrderBy(e => e).ToArray();
+            return Lines(output, "'Error: ").Select(l => String.Format("{0} in {1}", l.Split('\'')[1].Substring(7), Path.GetFileName(l.Split('\'')[3]))).OrderBy(e => e, StringComparer.Ordinal).ToArray();
         }
 
         /// <summary>
@@ -105,7 +105,7 @@ namespace CutsceneFileValidator.Tests
         /// </summary>
         private static string[] Reverted(string output)
         {
-            return Lines(output, "p4 revert ").Select(Path.GetFileName).OrderBy(r => r).ToArray();
+            return Lines(output, "p4 revert ").Select(Path.GetFileName).OrderBy(r => r, StringComparer.Ordinal).ToArray();
         }
 
         private static string[] Times(int count, params string[] items)
@@ -184,7 +184,7 @@ namespace CutsceneFileValidator.Tests
             Rpf("mission4");
             string output = Run();
             Assert.Equal(Times(6, "lost in cuts_Mission3.rpf", "outro in cuts_mission4.rpf"), Errors(output));
-            Assert.Equal(Times(6, "lost.icd.zip", "Outro.icd.zip"), Reverted(output));
+            Assert.Equal(Times(6, "Outro.icd.zip", "lost.icd.zip"), Reverted(output));
         }
     }
 }
