@@ -129,13 +129,13 @@ namespace CutsceneFileValidator.Tests
         public void ConcatIsCheckedInEachMissionOfItsPartsAndRevertsAllParts()
         {
             Zip("m1", "a");
-            Zip("m2", "b");
+            Zip("m2", "B");
             Concat("joined", "a", "b");
             Rpf("m1", "a");
             Rpf("m2", "b");
             string output = Run();
             Assert.Equal(Times(6, "joined in cuts_m1.rpf", "joined in cuts_m2.rpf"), Errors(output));
-            Assert.Equal(Times(12, "a.icd.zip", "b.icd.zip"), Reverted(output));
+            Assert.Equal(Times(12, "B.icd.zip", "a.icd.zip"), Reverted(output));
         }
 
         [Fact]
