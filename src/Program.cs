@@ -180,18 +180,18 @@ namespace CutsceneFileValidator
             string[] directories = Directory.GetDirectories(String.Format("{0}\\export\\anim\\cutscene", options.Branch.Assets));
             for (int d = 0; d < directories.Length; d++)
             {
-                string rpfName = directories[d];
+                string missionFolder = directories[d];
                 foreach (string platform in platforms)
                 {
                     Console.WriteLine("Processing '{0}'", platform);
-                    string cutsRPF = String.Format("{0}\\non_final\\build\\{1}\\{2}\\anim\\cutscene\\cuts_{3}.rpf", options.Branch.Assets, options.Branch.Name, platform, Path.GetFileName(rpfName));
+                    string cutsRPF = String.Format("{0}\\non_final\\build\\{1}\\{2}\\anim\\cutscene\\cuts_{3}.rpf", options.Branch.Assets, options.Branch.Name, platform, Path.GetFileName(missionFolder));
                     Packfile cutsRPFPackfile = new Packfile();
                     if (cutsRPFPackfile.Load(cutsRPF))
                     {
                         Console.WriteLine("Loaded rpf '{0}'", cutsRPF);
                         foreach (KeyValuePair<string, ConcatEntry> kvp in concatToScenes)
                         {
-                            if (kvp.Value.missions.Contains(Path.GetFileName(rpfName).ToLower()) && !IsInExcludeList(kvp.Key))
+                            if (kvp.Value.missions.Contains(Path.GetFileName(missionFolder).ToLower()) && !IsInExcludeList(kvp.Key))
                             {
                                 string cutFile = kvp.Key + ".cut";
                                 if (rpfOverload.ContainsKey(kvp.Key))
@@ -199,7 +199,7 @@ namespace CutsceneFileValidator
                                     // An overloaded concat is checked only in the archive of its
                                     // named mission, ignoring case, and skipped for the other
                                     // missions it spans.
-                                    if (!String.Equals(rpfOverload[kvp.Key], Path.GetFileName(rpfName), StringComparison.OrdinalIgnoreCase))
+                                    if (!String.Equals(rpfOverload[kvp.Key], Path.GetFileName(missionFolder), StringComparison.OrdinalIgnoreCase))
                                     {
                                         continue;
                                     }
@@ -220,7 +220,7 @@ namespace CutsceneFileValidator
                         // be reported and reverted twice.
                         foreach (KeyValuePair<string, string> kvp in sceneToMission)
                         {
-                            if (kvp.Value == Path.GetFileName(rpfName).ToLower() && !IsInExcludeList(kvp.Key))
+                            if (kvp.Value == Path.GetFileName(missionFolder).ToLower() && !IsInExcludeList(kvp.Key))
                             {
                                 string cutFile = kvp.Key + ".cut";
                                 if (cutsRPFPackfile.FindEntry(cutFile) == null)
